@@ -84,7 +84,7 @@ public class Network : MonoBehaviour
 
     public delegate void ReceivePacketDelegate(object packet, DeliveryMethod deliveryMethod);
     
-    private byte serverPlayerIdCounter = 0;
+    private byte serverPlayerIdCounter = 2; // the host is player 1
 
     public static void UpdateConnectionStatus() {
         NetworkConnectionStatus currentStatus = ConnectionStatus;    
@@ -285,11 +285,13 @@ public class Network : MonoBehaviour
 
         eventListener.PeerConnectedEvent += (peer) =>
         {
-            Debug.Log("Peer connected: " + peer.EndPoint);
+            Debug.Log("Peer connected: " + peer);
             if (mode == NetworkMode.Server) {
                 byte id = serverPlayerIdCounter++;
                 var info = new ConnectInfo { playerId = id};
-                packets.Send(peer, info, DeliveryMethod.ReliableOrdered);
+                var writer = new NetDataWriter();
+                packets.Write(writer, info);
+                peer.Send(writer, DeliveryMethod.ReliableOrdered);
             }
 
             if (mode == NetworkMode.Client) {
@@ -321,15 +323,15 @@ public class Network : MonoBehaviour
             }
         };
 
-        eventListener.NetworkReceiveEvent += (fromPeer, dataReader, deliveryMethod) =>
+        eventListener.NetworkReceiveEvent += (fromPeer, dataReader, channel, deliveryMethod) =>
         {
             // Echo any received data to all other connected peers
             // Not efficient for large player counts, but works for demo
             if (mode == NetworkMode.Server)
             {
-                foreach (var peer in netManager.ConnectedPeerList)
+                foreach (var peer in netManager)
                     if (peer != fromPeer)
-                        peer.Send(dataReader.Data, deliveryMethod);
+                        peer.Send(dataReader.RawData, dataReader.UserDataOffset, dataReader.UserDataSize, channel, deliveryMethod);
             }
             try
             {
@@ -373,7 +375,7 @@ public class Network : MonoBehaviour
         packets.Subscribe((HelloPacket packet, NetPeer peer) =>
         {
             if (peer == null) return;
-            Debug.Log("Hello from peer: " + peer.EndPoint.Address + ":" + peer.EndPoint.Port);
+            Debug.Log("Hello from peer: " + peer.Address + ":" + peer.Port);
             scene.SendOwnedToPeer(peer);
         }, () => new HelloPacket());
     }
@@ -384,13 +386,17 @@ public class Network : MonoBehaviour
     public static void Send<T>(T packet, DeliveryMethod method) where T : class,new()
     {
         if (instance.connectedToSession && instance.netManager.GetPeersCount(ConnectionState.Connected) > 0) {
-            packets.Send(instance.netManager, packet, method);
+            var writer = new NetDataWriter();
+            packets.Write(writer, packet);
+            instance.netManager.SendToAll(writer, method);
         }
     }
 
     public static void SendToServer<T>(T packet, DeliveryMethod method) where T : class, new() {
         if ( instance.netManager.GetPeersCount(ConnectionState.Connected) > 0) {
-            packets.Send(instance.netManager, packet, method);
+            var writer = new NetDataWriter();
+            packets.Write(writer, packet);
+            instance.netManager.SendToAll(writer, method);
         }
     }
     
@@ -437,8 +443,8 @@ public class Network : MonoBehaviour
 
     IEnumerator Connect()
     {
-        if (netManager.GetPeersCount(ConnectionState.InProgress) > 0 ||
-            netManager.GetPeersCount(ConnectionState.Incoming) > 0)
+        if (netManager.GetPeersCount(ConnectionState.Outgoing) > 0 ||
+            netManager.GetPeersCount(ConnectionState.Outgoing) > 0)
         {
             yield break;
         }
@@ -492,7 +498,7 @@ public class Network : MonoBehaviour
             maxPlayers = numPlayers,
             playerId = id
         }, DeliveryMethod.ReliableOrdered);
-        if ( Mode == NetworkMode.Local ) if ( Network.OnConnectedToSession != null) Network.OnConnectedToSession(true, null);
+        if ( Mode == NetworkMode.Local ) if ( Network.OnConnectedToSession != null) Network.OnConnectedToSession(true, new[] { playerId });
     }
 
     public static bool IsConnectedToSession() {
@@ -557,7 +563,7 @@ public class Network : MonoBehaviour
         return Scene.Instantiate(playerId, PlayerPrefabId, position, Quaternion.identity, serialize);
     }
 
-    private ulong bytesInPrev = 0, bytesOutPrev = 0;
+    private long bytesInPrev = 0, bytesOutPrev = 0;
     private float bytesIn, bytesOut, statsTimer;
 
     public static string DebugText()
@@ -567,16 +573,16 @@ public class Network : MonoBehaviour
 
         String str = "Frame=" + instance.scene.Frame + "\n" +
             "IN: " + instance.bytesIn + "  OUT: " + instance.bytesOut + "\n\n" +
-            "Player: " + playerId + "\nPeers connected: " + instance.netManager.ConnectedPeerList.Count + "\n";
-        foreach (var peer in instance.netManager.ConnectedPeerList) { 
-            str += peer.EndPoint.Address + " --- Ping: " + peer.Ping;
+            "Player: " + playerId + "\nPeers connected: " + instance.netManager.ConnectedPeersCount + "\n";
+        foreach (var peer in instance.netManager) { 
+            str += peer.Address + " --- Ping: " + peer.Ping;
         }
         return str;
     }
 
     public static int Ping {
         get {
-            return instance.netManager.ConnectedPeerList.Count > 0 ? instance.netManager.ConnectedPeerList[0].Ping : 0;
+            return instance.netManager.ConnectedPeersCount > 0 ? instance.netManager.FirstPeer.Ping : 0;
         }
     }
     

@@ -7,6 +7,7 @@ public class NetworkDebugger : MonoBehaviour, INetLogger {
     private string log = string.Empty;
 
     void OnEnable() {
+        NetDebug.Logger = this;
         if (Debug.isDebugBuild) {
             Application.logMessageReceived += Log;
         }
@@ -18,7 +19,7 @@ public class NetworkDebugger : MonoBehaviour, INetLogger {
         }
     }
 
-    public void WriteNet(ConsoleColor color, string str, params object[] args) {
+    public void WriteNet(NetLogLevel level, string str, params object[] args) {
         log = str + '\n' + log;
         if (log.Length > 5000) {
             log = log.Substring(0, 5000);

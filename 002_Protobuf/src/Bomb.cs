@@ -34,7 +34,7 @@ public class Bomb : MonoBehaviour
             exploded = true;
 
             Instantiate(explosionPrefab, transform.position, Quaternion.identity);
-            RacingGameMode gm = GameObject.Find("RacingGame").GetComponent<RacingGameMode>();
+            RacingGameMode gm = GameObject.Find("GameMode").GetComponent<RacingGameMode>();
 
             foreach (CarControllerBase player in gm.sortedPlayers)
             {

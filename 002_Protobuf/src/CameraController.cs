@@ -67,7 +67,7 @@ public class CameraController : MonoBehaviour
 
         if (!raceStarted && racingGame != null)
         {
-            if (racingGame.GetGameState() == RacingGameMode.State.IDLE)
+            if (racingGame.GetGameState() == RacingGameMode.State.LOBBY)
                 return;
             else if (racingGame.GetGameState() == RacingGameMode.State.COUNTDOWN)
             {

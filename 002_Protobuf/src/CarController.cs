@@ -557,7 +557,7 @@ public class CarController : NetworkPlayer
 				}
 			}
 
-			var distanceFactor = Mathf.Min(manualBoostMaxAdditionalGainForDistance,manualBoostAdditionalGainForDistance*racingGame.GetDistanceToLeadingPlayer(position));
+			var distanceFactor = Mathf.Min(manualBoostMaxAdditionalGainForDistance,manualBoostAdditionalGainForDistance*(racingGame != null ? racingGame.GetDistanceToLeadingPlayer(position) : 0));
 			var boostGainFactor = 1 + distanceFactor;
 			manualBoostAmount = Mathf.Min(manualBoostAmount + Time.fixedDeltaTime * manualBoostGainSpeed * boostGainFactor, manualBoostMax);
 		}
@@ -584,7 +584,7 @@ public class CarController : NetworkPlayer
 
 	private uint HandleInputAt(Vector2 position, TouchPhase phase){
 		uint controls = 0;
-		
+		if (racingGame == null) return controls;
 		var buttonAtTouchPosition = racingGame.GetClosestButton(position);
 
 		if(buttonAtTouchPosition == racingGame.brakePedalNormal){
@@ -603,7 +603,7 @@ public class CarController : NetworkPlayer
 			controls |= (uint)Control.Boosting;
 		}
 
-		if(buttonAtTouchPosition == racingGame.boostButton && racingGame.GetGameState() == RacingGameMode.State.INIT){
+		if(buttonAtTouchPosition == racingGame.boostButton && racingGame.GetGameState() == RacingGameMode.State.LOBBY){
 			racingGame.matchmakeTimeout = 0;
 		}
 
@@ -716,7 +716,7 @@ public class CarController : NetworkPlayer
 		if (!force && this.lane == lane) return;
 		LayerMask laneLayerMask;
 		LayerMask vehicleCollisionLayer;
-		if(racingGame.GetGameState() == RacingGameMode.State.INIT){
+		if(racingGame != null && racingGame.GetGameState() == RacingGameMode.State.LOBBY){
 			laneLayerMask = track.vehicleNoCollisionLayer;
 			vehicleCollisionLayer = track.vehicleNoCollisionLayer;
 		}else{

@@ -2,7 +2,6 @@ using UnityEngine;
 using LiteNetLib.Utils;
 using LiteNetLib;
 using System;
-using RacingCars;
 using TMPro;
 
 [ExecuteInEditMode]
@@ -686,7 +685,7 @@ public class CarController3D : NetworkPlayer
 
             if ( racingGame != null ) {
                 // Holding boost while waiting ends the matchmaking wait at once.
-                if ( racingGame.GetGameState() == RacingGameMode.State.WAITING && GetControl( Control.Boost ) ) {
+                if ( racingGame.GetGameState() == RacingGameMode.State.LOBBY && GetControl( Control.Boost ) ) {
                     racingGame.matchmakeTimeout = 0f;
                 }
             }
@@ -714,7 +713,7 @@ public class CarController3D : NetworkPlayer
             return;
         }
 
-        if ( racingGame != null && racingGame.GetGameState() == RacingGameMode.State.WAITING ) {
+        if ( racingGame != null && racingGame.GetGameState() == RacingGameMode.State.LOBBY ) {
             return;
         }
 

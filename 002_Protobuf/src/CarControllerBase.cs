@@ -41,16 +41,14 @@ public class CarControllerBase : MonoBehaviour
         {
             return carController != null ? carController.IsAI() : carController3D.isAI;
         }
-        // The 2D branch passes Owner rather than the assigned value, and the 3D assignment runs
-        // even when a 2D controller exists.
         set
         {
-            if (carController != null)
+            if (carController != null && value)
             {
                 carController.EnableAI(Owner);
             }
 
-            carController3D.isAI = value;
+            if (carController3D != null) carController3D.isAI = value;
         }
     }
 

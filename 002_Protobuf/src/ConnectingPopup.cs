@@ -54,7 +54,7 @@ public class ConnectingPopup : MonoBehaviour {
     private void OnConnectionStatusChanged(Network.NetworkConnectionStatus connectionStatus) {
         // Version mismatch cannot be fixed by retrying, so the spinner is replaced with a store
         // link.
-        if (connectionStatus == Network.NetworkConnectionStatus.MISSMATCHED_VERSIONS) {
+        if (connectionStatus == Network.NetworkConnectionStatus.UpdateRequired) {
             MessageText = "New Update Available";
             ShowSpinner = false;
             goToStoreButton.SetActive(true);

@@ -21,7 +21,7 @@ public class FadeParentIfBehind : MonoBehaviour
         surfaceColor = parentMaterial.GetColor("_ColorSurface");
         sideColor = parentMaterial.GetColor("_ColorSide");
 
-        RacingGameMode racingGame = GameObject.Find("RacingGame").GetComponent<RacingGameMode>();
+        RacingGameMode racingGame = GameObject.Find("GameMode").GetComponent<RacingGameMode>();
         // The local player is only known from the countdown on; before that triggerObject is null
         // and no collider matches it.
         racingGame.stateChanged += (state) =>

@@ -60,8 +60,8 @@ public class GameInfo : MonoBehaviour, ISerializationCallbackReceiver
 	public CarBlueprint[] blueprints;
 	public CarBlueprint GetBlueprint(string id)
     {
-		// Throws if no blueprint has this id.
-		return blueprints.First(blueprint => blueprint.id == id);
+		// Null if no blueprint has this id.
+		return blueprints.FirstOrDefault(blueprint => blueprint.id == id);
     }
 
 	public void OnBeforeSerialize()

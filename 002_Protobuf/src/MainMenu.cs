@@ -56,7 +56,7 @@ public class MainMenu : MonoBehaviour {
     /// restores it.
     /// </summary>
     private void ConnectionStatusChanged(Network.NetworkConnectionStatus connectionStatus) {
-        if (connectionStatus == Network.NetworkConnectionStatus.CONNECTED) {
+        if (connectionStatus == Network.NetworkConnectionStatus.Connected) {
             if (connectingPopup != null) {
                 Object.Destroy(connectingPopup);
                 connectingPopup = null;
@@ -319,7 +319,7 @@ public class MainMenu : MonoBehaviour {
 
     private IEnumerator UpdatePing(float interval){
         while(true){
-            if (Network.ConnectionStatus == Network.NetworkConnectionStatus.CONNECTED) {
+            if (Network.ConnectionStatus == Network.NetworkConnectionStatus.Connected) {
                 pingText.gameObject.SetActive(true);
                 pingText.text = Network.Ping + "ms";
             } else {

@@ -258,8 +258,9 @@ public class QuestManager : ISerializationCallbackReceiver
         // Add regular quests if timestamp passed
         if (Network.Time >= nextQuestTimestamp)
         {
-            // n is capped by free slots; zero means no random quest is added this time.
-            int n = Math.Min((Network.Time - nextQuestTimestamp) % questTimer, maxQuests - activeQuests.Count);
+            // One quest for the lapsed timestamp and one more per whole questTimer since, capped by
+            // free slots.
+            int n = Math.Min(1 + (Network.Time - nextQuestTimestamp) / questTimer, maxQuests - activeQuests.Count);
 
             if (n > 0)
             {

@@ -1,6 +1,6 @@
 using UnityEngine;
 
-using ServerLink;
+using static ServerLink;
 
 class RaceFinishedMessage : Message
 {

@@ -580,7 +580,7 @@ public class RacingGameMode : NetworkComponent
                 // disabled again until GO.
                 player.DisableMovement = false;
                 player.gameObject.transform.position = GetStartingGridPosition(player.gameObject, i);
-                player.SetLaneForced(player.gameObject.transform.position.z > 0 ? Track.Lane.ABOVE : Track.Lane.BELOW);
+                player.SetLaneForced(player.gameObject.transform.position.z > 0 ? Track.Lane.BackLane : Track.Lane.FrontLane);
                 player.DisableMovement = true;
 
                 if (player == localPlayer)
@@ -638,7 +638,7 @@ public class RacingGameMode : NetworkComponent
         // The delay lets the lobby show GET READY before the countdown starts.
         lobbyRoot.transform.Find("LobbyTitle").GetComponent<TextMeshProUGUI>().text = "GET READY";
         yield return new WaitForSeconds(delaySeconds);
-        StartSession(timestamp + Mathf.FloorToInt(delaySeconds));
+        StartSession(timestamp + Mathf.FloorToInt(delaySeconds * 1000));
     }
 
     private void NetworkSessionUpdated(string[] ids)

@@ -1,0 +1,26 @@
+using UnityEngine;
+
+/// <summary>
+/// Shows the player's selected car under this object.
+/// </summary>
+public class VehicleView : MonoBehaviour
+{
+    private GameObject vehicle;
+
+    void Start()
+    {
+        UpdateVehicle();
+    }
+
+    public void UpdateVehicle()
+    {
+        if (vehicle != null)
+        {
+            Destroy(vehicle);
+        }
+
+        VehicleData data = PlayerInfo.Instance.SelectedVehicle;
+        CarBlueprint blueprint = PlayerInfo.Instance.SelectedBlueprint;
+        vehicle = blueprint?.GenerateCar(data.Seed, data.Level, transform.position, transform.rotation, transform);
+    }
+}
