@@ -38,7 +38,7 @@ public static class Program
                     break;
                 case "--mode": Settings.Mode = Enum.Parse<Network.NetworkMode>(value, true); break;
                 case "--data": Engine.DataPath = value; break;
-                case "--version": Application.version = value; break;
+                case "--version": Engine.Version = value; break;
                 case "--scene": scene = value; break;
             }
         }

@@ -120,21 +120,26 @@ namespace UnityEngine.SceneManagement
 
         static void Raise(Action a) => Engine.Guard(a);
 
+        // Scenes that a loading scene asks for (from Awake) are loaded too before anything Starts, as in Unity.
         internal static void ProcessRequests()
         {
-            var batch = requests.ToArray();
-            requests.Clear();
-            for (int i = 0; i < batch.Length; i++)
+            for (bool done = false; !done && requests.Count > 0;)
             {
-                var r = batch[i];
-                if (r.unload == null && !r.op.allowSceneActivation)
+                var batch = requests.ToArray();
+                requests.Clear();
+                for (int i = 0; i < batch.Length; i++)
                 {
-                    r.op.progress = 0.9f;
-                    requests.InsertRange(0, batch[i..]);
-                    break;
+                    var r = batch[i];
+                    if (r.unload == null && !r.op.allowSceneActivation)
+                    {
+                        r.op.progress = 0.9f;
+                        requests.InsertRange(0, batch[i..]);
+                        done = true;
+                        break;
+                    }
+                    if (r.unload != null) Unload(r.unload); else Load(r.index, r.mode);
+                    r.op.Finish();
                 }
-                if (r.unload != null) Unload(r.unload); else Load(r.index, r.mode);
-                r.op.Finish();
             }
         }
 
