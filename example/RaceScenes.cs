@@ -24,6 +24,7 @@ static partial class Scenes
         if (!Engine.SortingLayers.Contains("Top")) Engine.SortingLayers.Add("Top");
 
         Engine.RegisterScene(Track2D, () => BuildTrackScene(false));
+        Engine.RegisterScene("Track_Level_Forest", () => BuildTrackScene(false));  // a second track for the menu's list
         Engine.RegisterScene(Track3D, () => BuildTrackScene(true));
         Engine.RegisterScene("TestGameMode", BuildTestGameMode);
     }
@@ -324,6 +325,7 @@ static partial class Scenes
         ((UnityEngine.Object)asset).name = id;
         return asset;
     }
+
 
     static ParticleSystem Particles(string name, Transform parent) => Obj(name, parent, typeof(ParticleSystem)).GetComponent<ParticleSystem>();
 

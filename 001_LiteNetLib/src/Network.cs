@@ -498,6 +498,7 @@ public class Network : MonoBehaviour
             maxPlayers = numPlayers,
             playerId = id
         }, DeliveryMethod.ReliableOrdered);
+        if ( Mode == NetworkMode.Local ) instance.connectedToSession = true;
         if ( Mode == NetworkMode.Local ) if ( Network.OnConnectedToSession != null) Network.OnConnectedToSession(true, new[] { playerId });
     }
 

@@ -68,8 +68,11 @@ public class NetworkBody2D : NetworkComponent {
         }
     }
 
-    private void Start() {
+    void Awake() {
         myBody = GetComponent<Rigidbody2D>();
+    }
+
+    private void Start() {
         if (Network.EnableSmoothing) {
             smoothTransforms = transform.root.GetComponentsInChildren<SyncTransform>(true).Where(arg => arg.targetBody == myBody).ToArray();
         }

@@ -11,7 +11,7 @@ public abstract class NetworkComponent : MonoBehaviour {
 
     public bool allowOwnershipTransfer = true;
     [HideInInspector]
-    public DeliveryMethod preferredNetworkChannel;
+    public DeliveryMethod preferredNetworkChannel = DeliveryMethod.Unreliable;
     [HideInInspector]
     public uint networkBitsDirty;
 

@@ -132,7 +132,7 @@ public class CarController3D : NetworkPlayer
             if ( track == null ) {
                 return targetLane;
             }
-            return Mathf.Abs(body.position.z - track.BackLaneZ) > Mathf.Abs(body.position.z - track.FrontLaneZ) ? Track.Lane.BackLane : Track.Lane.FrontLane;
+            return Mathf.Abs(body.position.z - track.BackLaneZ) > Mathf.Abs(body.position.z - track.FrontLaneZ) ? Track.Lane.FrontLane : Track.Lane.BackLane;
         }
 
         set {

@@ -106,6 +106,7 @@ public class GameState : MonoBehaviour
 
     public static void ReloadScene()
     {
-        SceneManager.LoadScene(SceneManager.GetActiveScene().buildIndex);
+        SceneManager.UnloadSceneAsync(sharedState.levelName);
+        SceneManager.LoadSceneAsync(sharedState.levelName, LoadSceneMode.Additive);
     }
 }

@@ -292,7 +292,7 @@ public class QuestManager : ISerializationCallbackReceiver
             }
             
             // The timer restarts only when it has lapsed and slots are still free.
-            if (nextQuestTimestamp < Network.Time && activeQuests.Count < maxQuests)
+            if (nextQuestTimestamp <= Network.Time && activeQuests.Count < maxQuests)
                 nextQuestTimestamp = Network.Time + questTimer;
 
             questListChanged = true;
