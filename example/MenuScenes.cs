@@ -197,6 +197,7 @@ static partial class Scenes
         LoadAssets();
         var network = Obj("Network", null, typeof(Network)).GetComponent<Network>();
         network.mode = Settings.Mode;
+        network.enableSmoothing = true;  // remote bodies ease their models (SyncTransform) to each update
         var api = Obj("ServerAPI", null, typeof(ServerAPI)).GetComponent<ServerAPI>();
         api.host = Settings.ServerHost;
         api.port = Settings.ServerPort;

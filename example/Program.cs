@@ -77,7 +77,7 @@ public static class Program
             Engine.Tick(FrameTime);
             int rest = (int)(FrameTime * 1000 - frame.ElapsedMilliseconds);
             if (rest > 0) Thread.Sleep(rest);
-        } while (clock.Elapsed.TotalSeconds < seconds);
+        } while (clock.Elapsed.TotalSeconds < seconds - FrameTime / 2);  // Run(FrameTime) is one frame (a held touch is set for each)
     }
 
     /// <summary>
@@ -132,6 +132,8 @@ public static class Program
                 case "show":
                     foreach (var text in UnityEngine.Object.FindObjectsOfType<TMP_Text>().Where(t => t.isActiveAndEnabled))
                         Console.WriteLine(Path(text.transform) + ": " + text.text);
+                    foreach (var net in UnityEngine.Object.FindObjectsOfType<NetworkComponent>().Where(c => c.isActiveAndEnabled))
+                        Console.WriteLine(Path(net.transform) + ": " + net.GetType().Name + " of player " + net.owner + " at " + net.transform.position);
                     break;
                 case "pause":
                     Engine.Pause(true);

@@ -63,11 +63,15 @@ static partial class Scenes
         barrel.GetComponent<BarrelHit>().animationbody = barrelBody;
     }
 
-    // No race and no track here: an offline test of spawning and driving networked cars.
+    // No race and no track here: a test of spawning and driving networked cars, with a loose
+    // crate in their way (a scene NetworkBody2D: whoever hits it owns it, until that player leaves).
     static void BuildTestGameMode()
     {
         LoadAssets();
         SceneBasics("TestGameMode", false);
+        var crate = Obj("Crate", null, typeof(Rigidbody2D), typeof(BoxCollider2D), typeof(NetworkBody2D));
+        crate.transform.position = new Vector3(10f, 0f, 0f);
+        crate.GetComponent<NetworkBody2D>().Reset();  // the editor registers it with the NetworkScene on adding
     }
 
     // GameState (spawns the game mode as "GameMode" and loads Shared), NetworkScene, camera, spawn points.
@@ -175,7 +179,7 @@ static partial class Scenes
     {
         var go = Engine.CreatePrefab("RacingGameMode");
         var game = go.AddComponent<RacingGameMode>();
-        game.numPlayers = 4;
+        game.numPlayers = 2;  // a session starts when full (the relay stand-in): two players race each other, or one and a bot
         game.matchmakeTimeout = 10f;
         game.eventRaceFinished = Event("RaceFinished");
         game.eventRaceWon = Event("RaceWon");
@@ -341,6 +345,7 @@ static partial class Scenes
         var chassis = Obj("chassis", physics, typeof(Rigidbody2D), typeof(BoxCollider2D), typeof(CollisionTrigger), typeof(NetworkBody2D));
         cc.chassis = chassis.GetComponent<Rigidbody2D>();
         cc.chassis.mass = 100f;
+        chassis.GetComponent<NetworkBody2D>().allowOwnershipTransfer = false;  // a car's body stays its player's
         chassis.GetComponent<BoxCollider2D>().size = new Vector2(2.2f, 0.8f);
         Obj("laneCollider", chassis.transform, typeof(CapsuleCollider2D)).GetComponent<CapsuleCollider2D>().size = new Vector2(2f, 0.6f);
         Obj("vehicleCollider", chassis.transform, typeof(PolygonCollider2D)).GetComponent<PolygonCollider2D>().points =
@@ -373,6 +378,7 @@ static partial class Scenes
 
         var model = Obj("model", car.transform, typeof(SyncTransform));
         model.GetComponent<SyncTransform>().target = chassis.transform;
+        model.GetComponent<SyncTransform>().targetBody = cc.chassis;  // serialized by SyncTransform's edit-mode Start
         cc.model = model.transform;
         Obj("body", model.transform, typeof(MeshRenderer)).transform.localScale = new Vector3(3.6f, 1f, 1.8f);
         var roof = Obj("roof", model.transform, typeof(MeshRenderer)).transform;
@@ -439,6 +445,7 @@ static partial class Scenes
         body.GetComponent<BoxCollider>().size = new Vector3(1.6f, 1f, 2.2f);
         cc.body = body.GetComponent<Rigidbody>();
         cc.body.mass = 100f;
+        body.GetComponent<NetworkBody>().allowOwnershipTransfer = false;
         cc.centerOfMass = Obj("centerOfMass", body.transform).transform;
         cc.centerOfMass.localPosition = new Vector3(0f, -0.3f, 0f);
         cc.centerOfMassFlipped = Obj("centerOfMassFlipped", body.transform).transform;

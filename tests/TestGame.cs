@@ -103,7 +103,7 @@ public sealed class ExampleProcess : IDisposable
         try
         {
             process.StandardInput.WriteLine("quit");
-            if (!process.WaitForExit(5000)) process.Kill();
+            if (!process.WaitForExit(60000)) process.Kill();
         }
         catch (Exception)
         {

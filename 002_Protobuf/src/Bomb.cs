@@ -38,7 +38,7 @@ public class Bomb : MonoBehaviour
 
             foreach (CarControllerBase player in gm.sortedPlayers)
             {
-                Vector3 diff = player.transform.position - transform.position;
+                Vector3 diff = player.Position - transform.position; // the chassis: the car's root stays at the grid
                 diff.z = 0;
                 float distance = diff.magnitude;
 
@@ -48,9 +48,9 @@ public class Bomb : MonoBehaviour
                 if (distance < 4f)
                 {
                     float mod = (7f - distance);
-                    player.GetComponent<Rigidbody2D>().Sleep();
-                    player.GetComponent<Rigidbody2D>().AddForce(new Vector2(1f, mod * 25f));
-                    player.GetComponent<Rigidbody2D>().AddTorque(mod * 100f);
+                    player.GetComponent<CarController>().chassis.Sleep();
+                    player.GetComponent<CarController>().chassis.AddForce(new Vector2(1f, mod * 25f));
+                    player.GetComponent<CarController>().chassis.AddTorque(mod * 100f);
                 }
             }
 

@@ -555,7 +555,7 @@ public class CarController : NetworkPlayer
 				}else{
 					manualBoostActive = false;
 				}
-			}
+			}else{ manualBoostActive = false; } // released: the next press is a new boost, and the particles stop
 
 			var distanceFactor = Mathf.Min(manualBoostMaxAdditionalGainForDistance,manualBoostAdditionalGainForDistance*(racingGame != null ? racingGame.GetDistanceToLeadingPlayer(position) : 0));
 			var boostGainFactor = 1 + distanceFactor;

@@ -18,6 +18,7 @@ public class TestGameMode : MonoBehaviour
     private void ConnectedToSession(bool connected, byte[] players)
     {
         PlayerInfo.Instance.SpawnVehicle(Network.Scene.GetPlayerSpawnPosition(Network.playerId));
+        Network.Scene.ResetPlayerToFreeSpawnPoint();
         Camera.main.GetComponent<CameraController>().target = Network.Scene.LocalPlayer;
     }
 
