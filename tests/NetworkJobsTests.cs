@@ -90,7 +90,7 @@ public class NetworkJobsTests
             {
                 Assert.True(TestGame.RunUntil(() => ready != 0, 30), other.Output);
                 Assert.Equal(2, ids.Length);
-                Assert.InRange(ready - DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), 0, 5000);
+                Assert.InRange(DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() - ready, 0, 5000);  // when the session filled
                 Assert.True(other.WaitFor("Session ready.", 5));
 
                 Network.LeaveGameSession();

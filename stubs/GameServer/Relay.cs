@@ -34,7 +34,7 @@ namespace GameServer
 {
     class Relay
     {
-        public const int ReadyDelayMs = 3000; // SessionReady's timestamp is this far ahead
+        public const int ReadyDelayMs = 0; // SessionReady's timestamp: when the session filled (the game adds its GET READY second and counts 4..1 from it)
 
         class Session { public string Key; public int MaxPlayers; public bool Started; public List<Member> Members = new List<Member>(); }
         class Member { public NetPeer Peer; public byte Id; public string PlayerId; public Session Session; }
