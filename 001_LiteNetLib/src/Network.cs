@@ -443,8 +443,7 @@ public class Network : MonoBehaviour
 
     IEnumerator Connect()
     {
-        if (netManager.GetPeersCount(ConnectionState.Outgoing) > 0 ||
-            netManager.GetPeersCount(ConnectionState.Outgoing) > 0)
+        if (netManager.GetPeersCount(ConnectionState.Outgoing) > 0)
         {
             yield break;
         }

@@ -555,7 +555,10 @@ public class CarController : NetworkPlayer
 				}else{
 					manualBoostActive = false;
 				}
-			}else{ manualBoostActive = false; } // released: the next press is a new boost, and the particles stop
+			}else{
+				// Released: the next press is a new boost, and the particles stop.
+				manualBoostActive = false;
+			}
 
 			var distanceFactor = Mathf.Min(manualBoostMaxAdditionalGainForDistance,manualBoostAdditionalGainForDistance*(racingGame != null ? racingGame.GetDistanceToLeadingPlayer(position) : 0));
 			var boostGainFactor = 1 + distanceFactor;

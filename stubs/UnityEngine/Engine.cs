@@ -11,13 +11,11 @@
 //   Engine.Tick(float deltaTime)  one frame: Time, input, pending scene loads, Start, FixedUpdate
 //       steps (each followed by Physics.Simulate and Physics2D.Simulate), Update, Invoke timers,
 //       coroutines, LateUpdate, OnGUI, WaitForEndOfFrame coroutines, Destroy at the end of the frame.
-//   Engine.Quit()  OnApplicationQuit to all, then every scene is torn down (OnDisable/OnDestroy);
-//       sets Engine.HasQuit (Application.Quit() calls it too).
-//   Engine.Pause(bool paused) / Engine.Focus(bool focused)  OnApplicationPause / OnApplicationFocus.
+//   Engine.Quit()  OnApplicationQuit to all, then every scene is torn down (OnDisable/OnDestroy).
+//   Engine.Pause(bool paused)  OnApplicationPause.
 //   Engine.PressKey(KeyCode) (down next frame, held until ReleaseKey), Engine.ReleaseKey(KeyCode),
-//       Engine.SetTouches(params Touch[]) (for the next frame only unless set again),
-//       Engine.MousePosition (mouse buttons are KeyCode.Mouse0..2).
-//   Settings: DataPath (Application.persistentDataPath), Version, Identifier, ScreenWidth/Height/Dpi,
+//       Engine.SetTouches(params Touch[]) (for the next frame only unless set again).
+//   Settings: DataPath (Application.persistentDataPath), Version, Identifier, ScreenWidth/Height,
 //       Layers (32 names for LayerMask), SortingLayers, LogToConsole (Debug output to the console).
 // Script messages are found by reflection (any visibility, cached per type); exceptions thrown by
 // them are logged with Debug.LogException and the loop goes on.
@@ -50,12 +48,9 @@ namespace UnityEngine
         public static string Version = "1.0";
         public static string Identifier = "com.example.game";
         public static int ScreenWidth = 1280, ScreenHeight = 720;
-        public static float ScreenDpi = 96f;
         public static bool LogToConsole = true;
         public static readonly string[] Layers = new string[32];
         public static readonly List<string> SortingLayers = new List<string> { "Default" };
-        public static bool HasQuit { get; private set; }
-        public static Vector3 MousePosition { get => Input.mousePosition; set => Input.mousePosition = value; }
 
         static Engine() { Layers[0] = "Default"; Layers[1] = "TransparentFX"; Layers[2] = "Ignore Raycast"; Layers[4] = "Water"; Layers[5] = "UI"; }
 
@@ -111,11 +106,9 @@ namespace UnityEngine
         public static void Quit()
         {
             foreach (var mb in AllBehaviours()) if (mb.awoken && mb.m_GO.activeInHierarchy) Send(mb, "OnApplicationQuit");
-            HasQuit = true;
             SceneManager.UnloadAll();
         }
         public static void Pause(bool paused) { foreach (var mb in AllBehaviours()) if (mb.awoken && mb.m_GO.activeInHierarchy) Send(mb, "OnApplicationPause", paused); }
-        public static void Focus(bool focused) { foreach (var mb in AllBehaviours()) if (mb.awoken && mb.m_GO.activeInHierarchy) Send(mb, "OnApplicationFocus", focused); }
 
         internal static void Guard(Action a) { try { a(); } catch (Exception e) { Debug.LogException(e); } }
 

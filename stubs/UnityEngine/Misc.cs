@@ -46,8 +46,7 @@ namespace UnityEngine
         Delete = 127, KeypadEnter = 271,
         UpArrow = 273, DownArrow, RightArrow, LeftArrow, Insert, Home, End, PageUp, PageDown,
         F1 = 282, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12,
-        RightShift = 303, LeftShift, RightControl, LeftControl, RightAlt, LeftAlt,
-        Mouse0 = 323, Mouse1, Mouse2
+        RightShift = 303, LeftShift, RightControl, LeftControl, RightAlt, LeftAlt
     }
 
     public static class Input
@@ -76,10 +75,6 @@ namespace UnityEngine
         public static int touchCount => current.Length;
         public static Touch GetTouch(int index) => current[index];
         public static Touch[] touches => (Touch[])current.Clone();
-        public static Vector3 mousePosition { get; internal set; }
-        public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
     }
 
     public enum LogType { Error, Assert, Warning, Log, Exception }
@@ -144,14 +139,12 @@ namespace UnityEngine
         public static bool isMobilePlatform => false;
         public static int targetFrameRate { get; set; } = -1;
         public static void OpenURL(string url) => Debug.Log("OpenURL: " + url);
-        public static void Quit() => Engine.Quit();
     }
 
     public static class Screen
     {
         public static int width => Engine.ScreenWidth;
         public static int height => Engine.ScreenHeight;
-        public static float dpi => Engine.ScreenDpi;
     }
 
     // Attributes (inspector and serialization hints; only SerializeField and RequireComponent act).

@@ -266,7 +266,6 @@ namespace UnityEngine
         [SerializeField] private MinMaxGradient m_StartColor = Color.white;
         [SerializeField] private int m_MaxParticles = 1000;
         [SerializeField] private ParticleSystemSimulationSpace m_SimulationSpace;
-        [SerializeField] private bool m_UseUnscaledTime;
         [SerializeField] private bool m_EmissionEnabled = true;
         [SerializeField] private MinMaxCurve m_RateOverTime = 10f;
 
@@ -283,7 +282,6 @@ namespace UnityEngine
             public int maxParticles { get => ps.m_MaxParticles; set => ps.m_MaxParticles = Math.Max(0, value); }
             public ParticleSystemSimulationSpace simulationSpace { get => ps.m_SimulationSpace; set => ps.m_SimulationSpace = value; }
             // Ages the particles with Time.unscaledTime (for systems shown while timeScale is 0).
-            public bool useUnscaledTime { get => ps.m_UseUnscaledTime; set => ps.m_UseUnscaledTime = value; }
         }
 
         public struct EmissionModule
@@ -307,7 +305,7 @@ namespace UnityEngine
         private static readonly ConditionalWeakTable<ParticleSystem, State> states = new ConditionalWeakTable<ParticleSystem, State>();
         private State S => states.GetValue(this, _ => new State());
 
-        private float Now => m_UseUnscaledTime ? Time.unscaledTime : Time.time;
+        private float Now => Time.time;
 
         // Brings the simulation up to the current time.
         private State Advance()
