@@ -219,7 +219,9 @@ static partial class Scenes
         info.questManager = questManager;
         info.blueprints = Blueprints();
 
-        Obj("PlayerInfo", null, typeof(PlayerInfo)).GetComponent<PlayerInfo>().PlayerNameChanged = new UnityEvent();
+        var player = Obj("PlayerInfo", null, typeof(PlayerInfo)).GetComponent<PlayerInfo>();
+        player.PlayerNameChanged = new UnityEvent();
+        if (Settings.Vehicle != null) player.DefaultVehicleIds = new[] { Settings.Vehicle };
         Obj("NetworkDebugger", null, typeof(NetworkDebugger));
         var sfx = Obj("UISfx", null, typeof(AudioSource), typeof(AudioSource), typeof(UISfx)).GetComponent<UISfx>();
         sfx.uiSfx = sfx.GetComponents<AudioSource>()[0];

@@ -17,6 +17,7 @@ public static class Settings
     public static string ServerHost = "127.0.0.1";
     public static int ServerPort = 8800;
     public static Network.NetworkMode Mode = Network.NetworkMode.Client;
+    public static string Vehicle;  // PlayerInfo's DefaultVehicleIds, as a scene's inspector sets it (null: the game's default)
 }
 
 public static class Program
@@ -40,6 +41,7 @@ public static class Program
                 case "--data": Engine.DataPath = value; break;
                 case "--version": Engine.Version = value; break;
                 case "--scene": scene = value; break;
+                case "--vehicle": Settings.Vehicle = value; break;
             }
         }
 
@@ -134,6 +136,7 @@ public static class Program
                         Console.WriteLine(Path(text.transform) + ": " + text.text);
                     foreach (var net in UnityEngine.Object.FindObjectsOfType<NetworkComponent>().Where(c => c.isActiveAndEnabled))
                         Console.WriteLine(Path(net.transform) + ": " + net.GetType().Name + " of player " + net.owner + " at " + net.transform.position);
+                    if (Engine.GUIText != null) Console.WriteLine("GUI: " + Engine.GUIText);
                     break;
                 case "pause":
                     Engine.Pause(true);

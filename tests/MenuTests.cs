@@ -218,11 +218,26 @@ public class MenuTests
         Assert.Contains("menu test marker", Field<string>("log"));
         Assert.Contains("Bind", Field<string>("log"));
 
-        bool shown = Field<bool>("visible");
+        if (Engine.GUIText != null) Program.Command("key Tab 0.05");
         Program.Command("key Tab 0.05");
-        Assert.Equal(!shown, Field<bool>("visible"));
+        Assert.Contains("menu test marker", Engine.GUIText);  // what `show` prints after "GUI: "
         Program.Command("key Tab 0.05");
-        Assert.Equal(shown, Field<bool>("visible"));
+        Assert.Null(Engine.GUIText);
+    }
+
+    [Fact]
+    public void VehicleOption_NewProfileSelectsJeep2_MenuListsThe3DTracksAndItsPreviewThrowsNothing()
+    {
+        TestGame.Start();
+        using (var game = new ExampleProcess("--server 127.0.0.1:" + TestGame.Server.BackendPort + " --data " + TestGame.NewFolder() + " --vehicle jeep2"))
+        {
+            Assert.True(game.WaitFor("Handshake response", 30));
+            game.Send("wait 2");
+            game.Send("show");
+            Assert.True(game.WaitFor(Content + "Track: Desert", 10));
+            Assert.Contains("MainMenu/VehicleView/jeep2(Clone)", game.Output);
+            Assert.DoesNotContain("Exception", game.Output);
+        }
     }
 
     [Fact]

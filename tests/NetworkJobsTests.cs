@@ -68,6 +68,24 @@ public class NetworkJobsTests
     }
 
     [Fact]
+    public void BackendLink_NoBackend_EachRefusedAttemptReportsOnceAndRetries()
+    {
+        TestGame.Start();
+        using (var game = new ExampleProcess("--server 127.0.0.1:" + TestGame.FreePort() + " --data " + TestGame.NewFolder()))
+        {
+            int Count(string text) => game.Output.Split('\n').Count(line => line == text);
+            var clock = Stopwatch.StartNew();
+            while (Count("Connecting to server link") < 4 && clock.Elapsed.TotalSeconds < 30)
+            {
+                Assert.InRange(Count("Server link connected: False"), 0, Count("Connecting to server link"));
+                Thread.Sleep(20);
+            }
+            Assert.Equal(4, Count("Connecting to server link"));
+            Assert.DoesNotContain("Exception", game.Output);
+        }
+    }
+
+    [Fact]
     public void RelaySession_TestGameModeFindsSessionWithSecondExample_LeaveSendsBye()
     {
         Menu();

@@ -17,6 +17,7 @@
 //       Engine.SetTouches(params Touch[]) (for the next frame only unless set again).
 //   Settings: DataPath (Application.persistentDataPath), Version, Identifier, ScreenWidth/Height,
 //       Layers (32 names for LayerMask), SortingLayers, LogToConsole (Debug output to the console).
+//   Engine.GUIText  the text that GUI.Box drew in the latest OnGUI pass (null for none).
 // Script messages are found by reflection (any visibility, cached per type); exceptions thrown by
 // them are logged with Debug.LogException and the loop goes on.
 using System;
@@ -49,6 +50,7 @@ namespace UnityEngine
         public static string Identifier = "com.example.game";
         public static int ScreenWidth = 1280, ScreenHeight = 720;
         public static bool LogToConsole = true;
+        public static string GUIText { get; internal set; }
         public static readonly string[] Layers = new string[32];
         public static readonly List<string> SortingLayers = new List<string> { "Default" };
 
@@ -98,6 +100,7 @@ namespace UnityEngine
             RunInvokes();
             ResumeCoroutines(Phase.Update);
             ForEachLive("LateUpdate");
+            GUIText = null;
             ForEachLive("OnGUI");
             ResumeCoroutines(Phase.EndOfFrame);
             ProcessDestroys();

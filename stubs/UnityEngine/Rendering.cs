@@ -443,14 +443,13 @@ namespace UnityEngine
         public GUIStyle button { get; set; } = new GUIStyle { alignment = TextAnchor.MiddleCenter };
     }
 
-    // Immediate-mode GUI: holds its settings and draws nothing; a GUI button is never pressed.
+    // Immediate-mode GUI: holds its settings and draws nothing; the boxes' text of the latest OnGUI
+    // pass is kept in Engine.GUIText (null when that pass drew no box) for the host to print.
     public static class GUI
     {
         public static GUISkin skin { get; set; } = new GUISkin();
         public static Color backgroundColor { get; set; } = Color.white;
         public static Color color { get; set; } = Color.white;
-        public static void Box(Rect position, string text) { }
-        public static void Label(Rect position, string text) { }
-        public static bool Button(Rect position, string text) => false;
+        public static void Box(Rect position, string text) { Engine.GUIText = Engine.GUIText == null ? text : Engine.GUIText + "\n" + text; }
     }
 }
