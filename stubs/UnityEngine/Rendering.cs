@@ -433,14 +433,11 @@ namespace UnityEngine
         public GUIStyleState normal { get; set; } = new GUIStyleState();
         public TextAnchor alignment { get; set; }
         public int fontSize { get; set; }
-        public bool wordWrap { get; set; }
     }
 
     public sealed class GUISkin
     {
         public GUIStyle box { get; set; } = new GUIStyle { alignment = TextAnchor.UpperCenter };
-        public GUIStyle label { get; set; } = new GUIStyle { wordWrap = true };
-        public GUIStyle button { get; set; } = new GUIStyle { alignment = TextAnchor.MiddleCenter };
     }
 
     // Immediate-mode GUI: holds its settings and draws nothing; the boxes' text of the latest OnGUI
