@@ -10,8 +10,7 @@ using UnityEngine.UI;
 
 static partial class Scenes
 {
-    // MainMenu's track label cuts the first 12 characters of the scene name, so names are longer.
-    public const string Track2D = "Track_Level_Canyon", Track3D = "3D_Track_Lv_Desert";
+    public const string Track2D = "Track_Canyon", Track3D = "3D_Track_Desert";
     const float StartX = -16f, FinishX = 300f;
 
     static void RegisterRaceScenes()
@@ -24,7 +23,7 @@ static partial class Scenes
         if (!Engine.SortingLayers.Contains("Top")) Engine.SortingLayers.Add("Top");
 
         Engine.RegisterScene(Track2D, () => BuildTrackScene(false));
-        Engine.RegisterScene("Track_Level_Forest", () => BuildTrackScene(false));  // a second track for the menu's list
+        Engine.RegisterScene("Track_Forest", () => BuildTrackScene(false));  // a second track for the menu's list
         Engine.RegisterScene(Track3D, () => BuildTrackScene(true));
         Engine.RegisterScene("TestGameMode", BuildTestGameMode);
     }

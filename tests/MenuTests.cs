@@ -59,11 +59,11 @@ public class MenuTests
     public void MenuRotatesTracksUntilPicked_ShowsPingAndPassingInfoTexts()
     {
         var menu = Menu();
-        string[] tracks = { "Track_Level_Canyon", "Track_Level_Forest" };  // the example's Track_ scenes
+        string[] tracks = { "Track_Canyon", "Track_Forest" };  // the example's Track_ scenes
         int window = Info.trackWindowDuration, index = 0;
         Assert.True(TestGame.RunUntil(() => Find(Content + "Ping") != null  // the window's track and seconds left
             && Text(Content + "TrackTimer") == window - Network.Time % window + " s"
-            && Text(Content + "Track") == tracks[index = Network.Time / window % 2].Substring(12), 10));
+            && Text(Content + "Track") == tracks[index = Network.Time / window % 2].Substring(6), 10));
         Assert.Matches(@"^\d+ms$", Text(Content + "Ping"));
 
         Press(Content + (index == 0 ? "NextTrackButton" : "PreviousTrackButton"));

@@ -70,6 +70,36 @@ public class NetworkedObjectsTests
         });
     }
 
+    [Fact]
+    public void DestroyingACar_UnregistersItsChildComponentsAndDropsItsCreationForNewcomers()
+    {
+        InTestGameMode(() =>
+        {
+            var scene = Network.Scene;
+            var created = (System.Collections.IList)typeof(NetworkScene).GetField("createdObjects", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(scene);
+            int count = created.Count;
+            var parts = scene.LocalPlayer.GetComponentsInChildren<NetworkComponent>();
+            scene.DestroyNetworkObject(scene.LocalPlayer);
+            Assert.Empty(scene.networkComponents.Intersect(parts));
+            Assert.Equal(count - 1, created.Count);
+        });
+    }
+
+    [Fact]
+    public void UnreliableSceneUpdate_CarriesEveryDirtyBody_WhateverTheLastCreationLeftInItsWriter()
+    {
+        InTestGameMode(() =>
+        {
+            var bodies = new[] { Body(Network.playerId, true), Body(Network.playerId, true) };
+            var creation = (NetDataWriter)typeof(NetworkScene).GetField("componentDataWriter", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Network.Scene);
+            creation.Put(new byte[480]);
+            foreach (var body in bodies) body.networkBitsDirty = uint.MaxValue;
+            typeof(NetworkScene).GetMethod("SendUpdateForChannel", BindingFlags.NonPublic | BindingFlags.Instance)
+                .Invoke(Network.Scene, new object[] { DeliveryMethod.Unreliable, false });
+            Assert.All(bodies, body => Assert.Equal(0u, body.networkBitsDirty));
+        });
+    }
+
     // ---- SceneUpdatePacket: header and the scene's handling of it ----
 
     static readonly Type PacketType = typeof(NetworkScene).GetNestedType("SceneUpdatePacket", BindingFlags.NonPublic);
@@ -220,5 +250,12 @@ public class NetworkedObjectsTests
         Assert.Equal(new Vector2(1.5f, -2.25f), reader.GetVector2());
         Assert.Equal(new uint[] { 5, 300, 2097151 }, new[] { reader.GetBits(), reader.GetBits(), reader.GetBits() });
         Assert.True(reader.EndOfData);
+
+        var quantized2 = new Vector2(1.2345f, -3.3f);
+        quantized2.Quantize();
+        Assert.Equal(new Vector2(NetworkUtils.UnQuantize(NetworkUtils.Quantize(1.2345f)), NetworkUtils.UnQuantize(NetworkUtils.Quantize(-3.3f))), quantized2);
+        var quantized3 = new Vector3(1.2345f, -3.3f, 0.0001f);
+        quantized3.Quantize();
+        Assert.Equal(new Vector3(quantized2.x, quantized2.y, 0f), quantized3);
     }
 }

@@ -58,7 +58,13 @@ public class RaceTests
             Assert.True(Until(() => Text(Canvas + "Lobby/LobbyTitle") == "GET READY"));
             Assert.True(Until(() => State == RacingGameMode.State.COUNTDOWN && Text(Canvas + "Countdown") == "4"));
             Assert.Equal(Game.numPlayers, Game.sortedPlayers.Count);
-            Assert.True(Game.sortedPlayers.Single(p => p != me).IsAI);
+            var bot = Game.sortedPlayers.Single(p => p != me);
+            Assert.True(bot.IsAI);
+            // A player reported as joined again (a rejoin) keeps one minimap icon.
+            var opponentIcons = Game.minimapRoot.transform.Find("OpponentRoot");
+            Network.Scene.SetPlayerObject(bot.PlayerId, bot.gameObject);
+            Program.Run(1f / 60f);
+            Assert.Equal(1, opponentIcons.childCount);
             Assert.True(Until(() => State == RacingGameMode.State.RACE && Text(Canvas + "Countdown") == "GO!"));
 
             // Another player's finish, as its RacingGameMode serializes it; unfinished (-1) is no result.
@@ -85,6 +91,11 @@ public class RaceTests
             Assert.NotEqual(777, PlayerInfo.Instance.Rank.Amount);
             Assert.Equal(PlayerInfo.Instance.Rank.Amount - 777, Game.raceRankDiff);
             Assert.True(GameObject.Find(Canvas + "NextButton").activeSelf);
+
+            // A player who leaves takes their minimap icon along.
+            Network.Scene.PlayerDisconnected(bot.PlayerId);
+            Program.Run(1f / 60f);
+            Assert.Equal(0, opponentIcons.childCount);
         }
         finally { BackToMenu(); }
     }
@@ -147,8 +158,64 @@ public class RaceTests
             MoveTo(me, 117f);
             Assert.True(Until(() => bomb == null, 2));
             Assert.InRange(car.chassis.velocity.x, -3f, 3f);
+
+            // A lane check away from the world's origin covers its own box only: the barrel at x 80 is 20 away.
+            var track = UnityEngine.Object.FindObjectOfType<Track>();
+            Assert.False(track.IsLaneBlocked(Track.Lane.BackLane, new Vector2(100f, 1.5f), new Vector2(2f, 1f), 0f, Vector2.right, out _));
+            Assert.True(track.IsLaneBlocked(Track.Lane.BackLane, new Vector2(80f, 0f), new Vector2(2f, 1f), 0f, Vector2.right, out _));
         }
         finally { BackToMenu(); }
+    }
+
+    [Fact]
+    public void BlueprintVariantOfAJointedWheel_IsTheBodyTheChassisJointHolds()
+    {
+        TestGame.Start();
+        var jeep = GameInfo.Instance.GetBlueprint("jeep");
+        var variant = Engine.CreatePrefab("wheelVariant");
+        variant.AddComponent<CircleCollider2D>();
+        variant.AddComponent<Rigidbody2D>().mass = 3f;
+        var size = new BlueprintFloatVar { upgradeEffect = "", baseValue = 1f, maxValue = 1f };
+        var part = new CarPart { name = "frontWheel", size = size, positionX = size, positionY = size, variants = Enumerable.Repeat(variant, 9).ToArray() };
+        var blueprint = UnityEngine.Object.Instantiate(new CarBlueprint { id = "t", prefab = jeep.prefab, parts = new[] { part }, upgradeEffects = jeep.upgradeEffects, maxLevel = 20 });
+        for (int seed = 0; seed < 20; seed++)
+        {
+            var car = blueprint.GenerateCar(seed, 1);
+            var wheel = car.transform.Find("physics/frontWheel").GetComponent<Rigidbody2D>();
+            bool swapped = wheel.mass == 3f;
+            var joints = car.GetComponentsInChildren<WheelJoint2D>();
+            UnityEngine.Object.DestroyImmediate(car);
+            if (!swapped) continue;
+            Assert.Contains(joints, j => j.connectedBody == wheel);
+            return;
+        }
+        Assert.Fail("no seed swapped the wheel");
+    }
+
+    // With no game mode in the scene (the menu), the camera still follows its target.
+    [Fact]
+    public void CameraFollowsItsTargetInASceneWithNoGameMode()
+    {
+        Menu();
+        var errors = 0;
+        Application.LogCallback log = (text, stack, type) => { if (type == LogType.Exception) errors++; };
+        Application.logMessageReceived += log;
+        var camera = new GameObject("Follow Camera", typeof(Camera));
+        var target = new GameObject("Target", typeof(Rigidbody2D));
+        try
+        {
+            target.transform.position = new Vector3(50f, 0f, 0f);
+            camera.AddComponent<CameraController>().target = target;
+            TestGame.RunUntil(() => false, 0.5f);
+            Assert.Equal(0, errors);
+            Assert.True(camera.transform.position.x > 10f, camera.transform.position.ToString());
+        }
+        finally
+        {
+            Application.logMessageReceived -= log;
+            UnityEngine.Object.Destroy(camera);
+            UnityEngine.Object.Destroy(target);
+        }
     }
 
     [Fact]

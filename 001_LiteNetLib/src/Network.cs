@@ -337,14 +337,15 @@ public class Network : MonoBehaviour
             {
                 this.currentPacketDeliveryMethod = deliveryMethod;
                 packets.ReadAllPackets(dataReader, fromPeer);
-            } catch (Exception) {
+            } catch (Exception e) {
+                Debug.LogException(e);
             }
         };
 
         eventListener.NetworkErrorEvent += (endPoint, socketErrorCode) =>
         {
             Debug.Log("Network error: " + endPoint.Address + ":" + endPoint.Port + " - " + socketErrorCode);
-            if (instance.netManager.GetPeersCount(ConnectionState.Connected) <= 0) {
+            if (mode != NetworkMode.Server && instance.netManager.GetPeersCount(ConnectionState.Connected) <= 0) {
                 StartCoroutine(Connect());
             }
         };

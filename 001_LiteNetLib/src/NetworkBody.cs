@@ -145,7 +145,7 @@ public class NetworkBody : NetworkComponent {
         float mag = delta.magnitude;
         RaycastHit hit;
         Vector3 dir = delta / mag;
-        if (myBody.SweepTest(dir, out hit, mag)) {
+        if (mag > 0f && myBody.SweepTest(dir, out hit, mag)) {
             myBody.position += hit.distance * dir;
         } else {
             myBody.position += delta;

@@ -20,7 +20,7 @@ public class NetworkDebugger : MonoBehaviour, INetLogger {
     }
 
     public void WriteNet(NetLogLevel level, string str, params object[] args) {
-        log = str + '\n' + log;
+        log = string.Format(str, args) + '\n' + log;
         if (log.Length > 5000) {
             log = log.Substring(0, 5000);
         }

@@ -419,7 +419,7 @@ public class NetworkScene : MonoBehaviour
 
 	public void DestroyNetworkObject(GameObject gameObject)
 	{
-		var networkComponents = gameObject.GetComponents<NetworkComponent>();
+		var networkComponents = gameObject.GetComponentsInChildren<NetworkComponent>();
 		var componentIds = new int[networkComponents.Length];
 		int c = 0;
 		foreach (var networkComponent in networkComponents)
@@ -546,7 +546,7 @@ public class NetworkScene : MonoBehaviour
 				}
 
 				// for small amounts of unreliable data, no need to worry can still fit to packet
-				if (channel == DeliveryMethod.Unreliable && netDataWriter.Length + componentDataWriter.Length + 4 >= 506) 
+				if (channel == DeliveryMethod.Unreliable && netDataWriter.Length + 4 >= 506)
 				{
 					Debug.Log("Update packet too big, can't send everything...");
 					break; 

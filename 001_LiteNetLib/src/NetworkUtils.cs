@@ -16,13 +16,13 @@ public static class NetworkUtils
         return v * 1f / (float)UnitsPerMeter;
     }
 
-    public static void Quantize(this Vector2 vec)
+    public static void Quantize(ref this Vector2 vec)
     {
         vec.x = UnQuantize(Quantize(vec.x));
         vec.y = UnQuantize(Quantize(vec.y));
     }
 
-    public static void Quantize(this Vector3 vec)
+    public static void Quantize(ref this Vector3 vec)
     {
         vec.x = UnQuantize(Quantize(vec.x));
         vec.y = UnQuantize(Quantize(vec.y));

@@ -25,6 +25,11 @@ public class BoostButton : MonoBehaviour, IPointerDownHandler, IPointerUpHandler
         if(tmp)
             tmp.stateChanged += OnGameStateChanged;
     }
+    private void OnDestroy() {
+        RacingGameMode tmp = GameObject.Find("GameMode")?.GetComponent<RacingGameMode>();
+        if(tmp)
+            tmp.stateChanged -= OnGameStateChanged;
+    }
     public void OnEnable() {
         player = Network.Scene.LocalPlayer?.GetComponent<CarController3D>();
 

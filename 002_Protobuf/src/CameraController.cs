@@ -27,7 +27,7 @@ public class CameraController : MonoBehaviour
     // Start is called before the first frame update
     void Start()
     {
-        racingGame = GameObject.Find("GameMode").GetComponent<RacingGameMode>();
+        racingGame = GameObject.Find("GameMode")?.GetComponent<RacingGameMode>();
         cam = GetComponent<Camera>();
         transform.rotation = Quaternion.Euler(startRotation);
         transform.position = startPosition;
@@ -77,7 +77,7 @@ public class CameraController : MonoBehaviour
                 tv *= 0.12f;
 
                 float q = Mathf.Clamp01(Time.deltaTime);
-                transform.rotation = Quaternion.Euler((1f - q) * transform.rotation.eulerAngles + q * rotation);
+                transform.rotation = Quaternion.Slerp(transform.rotation, Quaternion.Euler(rotation), q);
 
                 // Fades the music by 0.1 per second but never below 0.1, so it stays audible.
                 music.volume = Mathf.Clamp(music.volume - Time.deltaTime * 0.1f, 0.1f, 1f);

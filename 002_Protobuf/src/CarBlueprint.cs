@@ -399,6 +399,9 @@ public class CarBlueprint : ScriptableObject
                         np.transform.SetSiblingIndex(t.GetSiblingIndex());
                         np.transform.localScale = t.localScale;
                         np.name = p.name;
+                        Rigidbody2D oldBody = t.GetComponent<Rigidbody2D>();
+                        foreach (AnchoredJoint2D j in joints)
+                            if (oldBody != null && j.connectedBody == oldBody) j.connectedBody = np.GetComponent<Rigidbody2D>();
                         aded.Add(t.gameObject);
                     }
                 }
@@ -412,6 +415,7 @@ public class CarBlueprint : ScriptableObject
             }
 
             bones = car.GetComponentsInChildren<Transform>();
+            joints = car.GetComponentsInChildren<AnchoredJoint2D>();
 
             foreach (Transform t in bones)
             {

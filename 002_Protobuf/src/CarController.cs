@@ -538,9 +538,10 @@ public class CarController : NetworkPlayer
 	private void UpdateManualBoost(){
 
 		boostAmount = 0;
+		if (boostDisabledTimer > 0) boostDisabledTimer -= Time.fixedDeltaTime;
 
 		if(AllowBoost){
-			if (GetControl<Control>(Control.Boosting)) {
+			if (GetControl<Control>(Control.Boosting) && boostDisabledTimer <= 0) {
 				if ((manualBoostAmount > 0.1f) || (manualBoostAmount > 0 && manualBoostActive)) {
 
 					if (IsLocalPlayer&&!manualBoostActive){
@@ -556,7 +557,7 @@ public class CarController : NetworkPlayer
 					manualBoostActive = false;
 				}
 			}else{
-				// Released: the next press is a new boost, and the particles stop.
+				// Released (or disabled by a hit): the next press is a new boost, and the particles stop.
 				manualBoostActive = false;
 			}
 
@@ -806,7 +807,7 @@ public class CarController : NetworkPlayer
 
 			newPosition.Set(t.localPosition.x, t.localPosition.y, Mathf.Lerp(startZ, endZ, s2));
 			for (int i = 0; i < turningWheels.Length; i++) {
-				turningWheels[i].rotation = Quaternion.Euler(0, turningWheelStartRotations[i] - 40 * direction * wheelRotation * startDirection * turnCoeff, 0);
+				turningWheels[i].localRotation = Quaternion.Euler(0, turningWheelStartRotations[i] - 40 * direction * wheelRotation * startDirection * turnCoeff, 0);
 			}
 			t.localPosition = newPosition;
 

@@ -445,9 +445,9 @@ public class CarController3D : NetworkPlayer
         }
 
         if ( didMove && Mathf.Abs(turn) > 0.01f ) {
-            // The yaw torque shrinks as the local yaw rate approaches turn*maxTurnSpeed, limiting
+            // The yaw torque shrinks as the local yaw rate approaches |turn|*maxTurnSpeed, limiting
             // spin while steering.
-            float angleFactor = 1f-Mathf.Clamp01(Mathf.Abs(angularVel.y)/(turn*maxTurnSpeed));
+            float angleFactor = 1f-Mathf.Clamp01(Mathf.Abs(angularVel.y)/(Mathf.Abs(turn)*maxTurnSpeed));
             Vector3 torque = new Vector3(0f, angleFactor*turn*turnSpeed, 0f);
             body.AddRelativeTorque( torque );
         }

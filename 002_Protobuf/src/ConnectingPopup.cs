@@ -28,6 +28,7 @@ public class ConnectingPopup : MonoBehaviour {
     }
     private void OnDestroy() {
         Network.ConnectionStatusChanged -= OnConnectionStatusChanged;
+        Destroy(backgroundMat);
     }
 
     /// <summary>

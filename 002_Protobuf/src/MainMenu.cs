@@ -49,6 +49,7 @@ public class MainMenu : MonoBehaviour {
 
     private void OnDestroy() {
         Network.ConnectionStatusChanged -= ConnectionStatusChanged;
+        IAPStoreListener.StoreInitialized -= RefreshPrices;
     }
 
     /// <summary>
@@ -183,9 +184,8 @@ public class MainMenu : MonoBehaviour {
         if (currentTrackIndex >= trackList.Length)
             return;
         if (timeLeft >= 0) {
-            // Cuts the first 12 characters of the scene name, which assumes a name of at least
-            // that length.
-            currentTrack.text = trackList[currentTrackIndex].Substring(12);
+            // Cuts the scene name's "Track_" or "3D_Track_" prefix.
+            currentTrack.text = trackList[currentTrackIndex].Substring(trackList[currentTrackIndex].IndexOf("Track_") + 6);
             currentTrackTimer.text = timeLeft + " s";
         } else {
             currentTrack.text = trackList[currentTrackIndex];
@@ -253,7 +253,7 @@ public class MainMenu : MonoBehaviour {
             if (Network.IsTimeSyncDone) {
                 raceButton.interactable = true;
                 currentTrackTimer.gameObject.SetActive(true);
-                if(enableTrackRotation && trackList != null)
+                if(enableTrackRotation && trackList != null && trackList.Length > 0)
                 {
                     // Every player sees the same track in the same window. With windows of 300 and
                     // Network.Time 1000: window 3, 200 s left, index 3 mod track count.

@@ -28,9 +28,9 @@ public class QuestTimerItemUI : MonoBehaviour
 
         TimeSpan ts = TimeSpan.FromSeconds(seconds);
         // Above an hour the seconds are dropped; for example 3725 s shows "1h 2 min".
-        if (ts.Hours > 0)
+        if (ts.TotalHours >= 1)
         {
-            timerText.text = $"Next in: {ts.Hours}h {ts.Minutes} min";
+            timerText.text = $"Next in: {(int)ts.TotalHours}h {ts.Minutes} min";
         }
         else if (ts.Minutes > 0)
         {

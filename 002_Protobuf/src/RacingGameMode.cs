@@ -653,6 +653,7 @@ public class RacingGameMode : NetworkComponent
         // reported twice.
         playersInSession.Remove(playerId);
         playersInSession.Add(playerId);
+        if (minimapPlayers.TryGetValue(playerId, out var oldMinimapObject)) Destroy(oldMinimapObject);
         playersInSession.Sort();
         if (playerId == Network.playerId)
         {
@@ -663,7 +664,7 @@ public class RacingGameMode : NetworkComponent
             // add minimap symbol for local player
             var localPlayerMinimapObject = GameObject.Instantiate(minimapPlayerPrefab, minimapRoot.transform.Find("LocalPlayerRoot").transform);
             localPlayerMinimapObject.transform.localScale *= 1.5f;
-            minimapPlayers.Add(playerId, localPlayerMinimapObject);
+            minimapPlayers[playerId] = localPlayerMinimapObject;
             
             if (localPlayer.GetComponent<CarController3D>() == null)
             {
@@ -675,7 +676,7 @@ public class RacingGameMode : NetworkComponent
         {
             // add minimap symbol for opponent
             var minimapObject = GameObject.Instantiate(minimapPlayerPrefab, minimapRoot.transform.Find("OpponentRoot").transform);
-            minimapPlayers.Add(playerId, minimapObject);
+            minimapPlayers[playerId] = minimapObject;
         }
         if (state == State.LOBBY || state == State.COUNTDOWN)
         {
@@ -690,6 +691,7 @@ public class RacingGameMode : NetworkComponent
     private void NetworkPlayerLeft(byte playerId, GameObject player)
     {
         playersInSession.Remove(playerId);
+        if (minimapPlayers.TryGetValue(playerId, out var minimapObject)) Destroy(minimapObject);
         minimapPlayers.Remove(playerId);
         sortedPlayers.RemoveAll(p => p.PlayerId == playerId);
         UpdateStartGridPositions();

@@ -19,9 +19,13 @@ public class ShopPopup : MonoBehaviour
     {
         RefreshShopItems();
         RefreshPrices();
-        // Prices may not exist before the store initialises, so they are refreshed again then;
-        // this handler is never unsubscribed.
+        // Prices may not exist before the store initialises, so they are refreshed again then.
         IAPStoreListener.StoreInitialized += RefreshPrices;
+    }
+
+    void OnDestroy()
+    {
+        IAPStoreListener.StoreInitialized -= RefreshPrices;
     }
 
     void RefreshShopItems()

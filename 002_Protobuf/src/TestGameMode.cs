@@ -15,6 +15,12 @@ public class TestGameMode : MonoBehaviour
         };
     }
 
+    private void OnDestroy()
+    {
+        Network.OnConnectedToSession -= ConnectedToSession;
+        Network.ConnectionStatusChanged -= ConnectionStatusChanged;
+    }
+
     private void ConnectedToSession(bool connected, byte[] players)
     {
         PlayerInfo.Instance.SpawnVehicle(Network.Scene.GetPlayerSpawnPosition(Network.playerId));

@@ -121,7 +121,7 @@ public class Track : MonoBehaviour
 
     public bool IsLaneBlocked(Lane currentLane, Vector2 origin, Vector2 size, float angle, Vector2 direction, out GameObject blockingObject)
     {
-        Collider2D[] colliders = Physics2D.OverlapBoxAll(origin, origin + size, angle);
+        Collider2D[] colliders = Physics2D.OverlapBoxAll(origin, size, angle);
         foreach (Collider2D collider in colliders)
         {
             if (collider && collider.gameObject != gameObject && !collider.isTrigger && !IsLaneChangeAllowed(currentLane, collider.gameObject.layer))

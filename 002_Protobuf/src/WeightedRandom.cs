@@ -28,16 +28,18 @@ public static class WeightedRandom
 
         float r = Random.value;
         float s = 0f;
+        int last = 0;
 
         for (i = 0; i < weights.Length; i++)
         {
             w = weights[i];
             if (float.IsNaN(w) || w <= 0f) continue;
 
+            last = i;
             s += w / t;
             if (s >= r) return i;
         }
 
-        return 0;
+        return last;
     }
 }
