@@ -337,8 +337,7 @@ public class Network : MonoBehaviour
             {
                 this.currentPacketDeliveryMethod = deliveryMethod;
                 packets.ReadAllPackets(dataReader, fromPeer);
-            } catch (Exception e) {
-                Debug.LogException(e);
+            } catch (Exception) {
             }
         };
 
