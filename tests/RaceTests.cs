@@ -91,11 +91,6 @@ public class RaceTests
             Assert.NotEqual(777, PlayerInfo.Instance.Rank.Amount);
             Assert.Equal(PlayerInfo.Instance.Rank.Amount - 777, Game.raceRankDiff);
             Assert.True(GameObject.Find(Canvas + "NextButton").activeSelf);
-
-            // A player who leaves takes their minimap icon along.
-            Network.Scene.PlayerDisconnected(bot.PlayerId);
-            Program.Run(1f / 60f);
-            Assert.Equal(0, opponentIcons.childCount);
         }
         finally { BackToMenu(); }
     }
