@@ -58,8 +58,11 @@ public class QuestTests
         Assert.True(TestGame.RunUntil(() => Item().claimButton.gameObject.activeInHierarchy, 5));
 
         int coins = Amount("Coins");
+        var claim = Item().claimButton;
         Program.Command("press " + Panel + "QuestItem(Clone)/Completed/ClaimButton");
         Assert.Equal(coins + 200, Amount("Coins"));  // GameInfo's Easy reward
+        claim.onClick.Invoke();  // a second press while the item is still shown pays nothing more
+        Assert.Equal(coins + 200, Amount("Coins"));
         Assert.Empty(qm.activeQuests);
         Assert.DoesNotContain(quest.id, qm.forcedQuests);
         Assert.True(TestGame.RunUntil(() => Item() == null, 5));

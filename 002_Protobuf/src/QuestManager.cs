@@ -313,7 +313,6 @@ public class QuestManager : ISerializationCallbackReceiver
 
             foreach (var reward in quest.Quest.Rewards)
                 PlayerInfo.Instance.AddResource(reward);
-            quest.Quest = null; // unhooks its condition handlers
 
             // Claiming frees a slot, so a lapsed timer is restarted here from the current time.
             if (nextQuestTimestamp < Network.Time && activeQuests.Count < maxQuests)
