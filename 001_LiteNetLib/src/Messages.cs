@@ -7,7 +7,7 @@ internal class HandshakeMessage : ServerLink.Message
 public string Version;
 }
 
-internal class PollTimeMesssage : ServerLink.Message
+internal class PollTimeMessage : ServerLink.Message
 {
     public readonly int Operation = 2;
     public long ClientTime;
