@@ -15,7 +15,7 @@ public class NetworkPrefabs {
 
     private class PrefabGenerator {
         public string name;
-        public DeserializeGenerated deserializeGenereted;
+        public DeserializeGenerated deserializeGenerated;
     }
 
     Dictionary<int, PrefabGenerator> generators = new Dictionary<int, PrefabGenerator>();
@@ -37,7 +37,7 @@ public class NetworkPrefabs {
 
     public int RegisterPrefab(string name, DeserializeGenerated deserialize) {
         int id = PrefabIdFromName(name);
-        generators[id] = new PrefabGenerator() { name = name, deserializeGenereted = deserialize };
+        generators[id] = new PrefabGenerator() { name = name, deserializeGenerated = deserialize };
         return id;
     }
 
@@ -65,7 +65,7 @@ public class NetworkPrefabs {
             return null;
         }
 
-        return generator.deserializeGenereted(position, rotation, reader);
+        return generator.deserializeGenerated(position, rotation, reader);
     }
 
     public bool IsValid(int id) {
