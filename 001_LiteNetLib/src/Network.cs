@@ -139,10 +139,10 @@ public class Network : MonoBehaviour
             return;
         }
         
-        instance.InitializeRelayBrainHurts(server);
+        instance.DoInitializeRelay(server);
     }
 
-    public void InitializeRelayBrainHurts(string server) {
+    public void DoInitializeRelay(string server) {
         String[] serverParts = server.Split(':');
 
         if ( serverParts.Length != 2 ) {
