@@ -138,7 +138,7 @@ public class NetworkScene : MonoBehaviour
 
 	int NewId(byte owner)
 	{
-		return (int)(((owner & 0xff) << 24) | (nextFreeId++ & 0xffffff));
+		return ((owner & 0xff) << 24) | (nextFreeId++ & 0xffffff);
 	}
 
 	ushort GlobalIdToLocalId(int id)
