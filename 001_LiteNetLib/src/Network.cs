@@ -414,8 +414,7 @@ public class Network : MonoBehaviour
             List<ReceivePacketDelegate> delegates;
             if ( instance.packetHandlers.TryGetValue(typeof(T), out delegates) ) {
                 foreach ( var d in delegates ) {
-                    DeliveryMethod deliveryMethod = instance.currentPacketDeliveryMethod;
-                    d(packet, deliveryMethod);
+                    d(packet, instance.currentPacketDeliveryMethod);
                 }
             }
         }, () => new T());
