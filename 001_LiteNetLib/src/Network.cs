@@ -207,7 +207,7 @@ public class Network : MonoBehaviour
         else if (mode == NetworkMode.PeerToPeer && playerId == 0)
         {
             // Generate a unique-enough playerId
-            playerId = (byte)(1 + (DateTime.UtcNow.Subtract(new DateTime(1970, 1, 1)).TotalSeconds % 254));
+            playerId = (byte)(1 + (DateTime.UtcNow.Subtract(UnixEpoch).TotalSeconds % 254));
         }
 
         scene.Activate();
