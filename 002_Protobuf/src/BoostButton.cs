@@ -21,14 +21,14 @@ public class BoostButton : MonoBehaviour, IPointerDownHandler, IPointerUpHandler
     /// as set up.
     /// </summary>
     public void Start() {
-        RacingGameMode tmp = GameObject.Find("GameMode")?.GetComponent<RacingGameMode>();
-        if(tmp)
-            tmp.stateChanged += OnGameStateChanged;
+        RacingGameMode racingGame = GameObject.Find("GameMode")?.GetComponent<RacingGameMode>();
+        if(racingGame)
+            racingGame.stateChanged += OnGameStateChanged;
     }
     private void OnDestroy() {
-        RacingGameMode tmp = GameObject.Find("GameMode")?.GetComponent<RacingGameMode>();
-        if(tmp)
-            tmp.stateChanged -= OnGameStateChanged;
+        RacingGameMode racingGame = GameObject.Find("GameMode")?.GetComponent<RacingGameMode>();
+        if(racingGame)
+            racingGame.stateChanged -= OnGameStateChanged;
     }
     public void OnEnable() {
         player = Network.Scene.LocalPlayer?.GetComponent<CarController3D>();
