@@ -72,8 +72,7 @@ public class BoostButton : MonoBehaviour, IPointerDownHandler, IPointerUpHandler
     }
     private void Update() {
         if (player != null) {
-            float boostAmount = player.BoostAmount;
-            boostFill.fillAmount = boostAmount;
+            boostFill.fillAmount = player.BoostAmount;
             // Colour turns green only while a press would count as a perfect start.
             if (perfectStartArea.IsActive()) {
                 if (player.IsPerfectStart()) {
