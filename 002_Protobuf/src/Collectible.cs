@@ -20,10 +20,10 @@ public class Collectible : MonoBehaviour
     void OnTriggerEnter2D(Collider2D col)
     {       
         if (col.gameObject.tag == "Player") {
-            CarController player2 = col.gameObject.GetComponentInParent<CarController>();
-            if (player2 != null)
+            CarController player = col.gameObject.GetComponentInParent<CarController>();
+            if (player != null)
             {
-                player2.OnCollected(player2.throwablePrefab);
+                player.OnCollected(player.throwablePrefab);
                 Destroy(gameObject);
             }
         }
