@@ -267,7 +267,7 @@ public class CarController3D : NetworkPlayer
             racingGame.stateChanged += OnGameStateChanged;
         }
 
-        bumper.GetComponent<CollisionEventSource>().EventCollsionEnter += OnBumperCollision;
+        bumper.GetComponent<CollisionEventSource>().EventCollisionEnter += OnBumperCollision;
 
         Network.SubscribePacket<ChangeLaneEvent>( OnReceiveChangeLaneEvent );
 

@@ -8,31 +8,31 @@ public class CollisionEventSource : MonoBehaviour
 {
     public delegate void CollisionDelegate(Collision collision);
 
-    public CollisionDelegate EventCollsionEnter;
-    public CollisionDelegate EventCollsionStay;
-    public CollisionDelegate EventCollsionExit;
+    public CollisionDelegate EventCollisionEnter;
+    public CollisionDelegate EventCollisionStay;
+    public CollisionDelegate EventCollisionExit;
 
     private void OnCollisionEnter(Collision collision)
     {
-        if (EventCollsionEnter == null)
+        if (EventCollisionEnter == null)
             return;
 
-        EventCollsionEnter(collision);
+        EventCollisionEnter(collision);
     }
 
     private void OnCollisionStay(Collision collision)
     {
-        if (EventCollsionStay == null)
+        if (EventCollisionStay == null)
             return;
 
-        EventCollsionStay(collision);
+        EventCollisionStay(collision);
     }
 
     private void OnCollisionExit(Collision collision)
     {
-        if (EventCollsionExit == null)
+        if (EventCollisionExit == null)
             return;
 
-        EventCollsionExit(collision);
+        EventCollisionExit(collision);
     }
 }

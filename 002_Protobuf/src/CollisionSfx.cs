@@ -13,10 +13,10 @@ public class CollisionSfx : MonoBehaviour
     // Start is called before the first frame update
     void Start()
     {
-        bumperSource.EventCollsionEnter += OnCollision;
+        bumperSource.EventCollisionEnter += OnCollision;
 
         var source = GetComponent<CollisionEventSource>();
-        source.EventCollsionEnter += OnCollision;
+        source.EventCollisionEnter += OnCollision;
         // Read once at start, so later changes to the car's local status are not seen here.
         local = carController.IsLocalPlayer;
     }
