@@ -78,7 +78,7 @@ public class BlueprintUpgradeEffect
     /// The crafting range spans level 0 minus variance to level 1 plus variance, which is the full
     /// span distribution can reach over -1 to 1.
     /// </summary>
-    public float minCraftinValue => GetBaseValue(0f) - GetVariance(0f);
+    public float minCraftingValue => GetBaseValue(0f) - GetVariance(0f);
     public float maxCraftingValue => GetBaseValue(1f) + GetVariance(1f);
 
     public float GetBaseValue(float level)
