@@ -359,7 +359,7 @@ public class CarBlueprint : ScriptableObject
         Transform[] bones = car.GetComponentsInChildren<Transform>();
 
         AnchoredJoint2D[] joints = car.GetComponentsInChildren<AnchoredJoint2D>();
-        List<GameObject> aded = new List<GameObject>();
+        List<GameObject> toDestroy = new List<GameObject>();
 
         // For each part, the variant swap or removal comes first; the bones are then re-fetched
         // and offset, scaled and tinted.
@@ -389,7 +389,7 @@ public class CarBlueprint : ScriptableObject
                 {
                     if (!enable)
                     {
-                        aded.Add(t.gameObject);
+                        toDestroy.Add(t.gameObject);
                     }
                     else if (variant > 0)
                     {
@@ -402,14 +402,14 @@ public class CarBlueprint : ScriptableObject
                         Rigidbody2D oldBody = t.GetComponent<Rigidbody2D>();
                         foreach (AnchoredJoint2D j in joints)
                             if (oldBody != null && j.connectedBody == oldBody) j.connectedBody = np.GetComponent<Rigidbody2D>();
-                        aded.Add(t.gameObject);
+                        toDestroy.Add(t.gameObject);
                     }
                 }
             }
 
             // The list is never cleared, so later parts retry already-destroyed entries; the null
             // check skips them.
-            foreach (GameObject a in aded)
+            foreach (GameObject a in toDestroy)
             {
                 if (a != null) DestroyImmediate(a);
             }
