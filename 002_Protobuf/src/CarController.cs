@@ -443,8 +443,8 @@ public class CarController : NetworkPlayer
 		if (inAir) {
 			airTime += Time.fixedDeltaTime;
 			if (Mathf.Abs(steer) > 0.01f) {
-				float airSpeedMutlipication = 1 - Mathf.Clamp01(chassis.angularVelocity/(steer*maxAirSpeed));
-				float torque = steer * chassis.inertia * maxAirControlTorque * airSpeedMutlipication;
+				float airSpeedMultiplication = 1 - Mathf.Clamp01(chassis.angularVelocity/(steer*maxAirSpeed));
+				float torque = steer * chassis.inertia * maxAirControlTorque * airSpeedMultiplication;
 
 				if(GetControl<Control>(Control.Boosting)){
 					var currAngle = Mathf.DeltaAngle(chassis.rotation, autoBalanceTargetAngleAC);
