@@ -411,8 +411,8 @@ public class CarController : NetworkPlayer
 			if (wheel.useMotor)
 			{
 				var wheelTurningSpeedPerMinute = Mathf.Abs(wheel.connectedBody.angularVelocity/360) ;
-				var radius = wheel.connectedBody.GetComponent<CircleCollider2D>().radius *2 * Mathf.PI;
-				var relativeTurningSpeed = wheelTurningSpeedPerMinute * radius;
+				var wheelCircumference = wheel.connectedBody.GetComponent<CircleCollider2D>().radius *2 * Mathf.PI;
+				var relativeTurningSpeed = wheelTurningSpeedPerMinute * wheelCircumference;
 
 				var motor = wheel.motor;
 				if (idle) {
@@ -430,7 +430,7 @@ public class CarController : NetworkPlayer
 					}else{
 						motor.maxMotorTorque = maxMotorTorqueWithBoost * motorStrength;
 					}
-					motor.motorSpeed = -steer * 360.0f * maxSpeedWithBoost  / radius;
+					motor.motorSpeed = -steer * 360.0f * maxSpeedWithBoost  / wheelCircumference;
 
 				}
 				if (inAir) {
