@@ -912,7 +912,7 @@ public class CarController : NetworkPlayer
 	}
 
 	private void ThrowItem(GameObject item) {
-		GameObject goItemThrown = (GameObject)GameObject.Instantiate(item, transform.position + 2 * transform.right + transform.up, Quaternion.identity);
+		GameObject goItemThrown = GameObject.Instantiate(item, transform.position + 2 * transform.right + transform.up, Quaternion.identity);
 		goItemThrown.GetComponent<Rigidbody2D>().AddForce(2000 * transform.right + 600 * transform.up);
 		goItemThrown.GetComponent<Rigidbody2D>().AddTorque(Random.Range(-200f, 200f));
 
