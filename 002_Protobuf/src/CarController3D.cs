@@ -524,8 +524,8 @@ public class CarController3D : NetworkPlayer
         // boostMaxAdditionalGainForDistance; the gain 0.1 per unit at 20 units behind with a cap
         // of 1 doubles the rate.
         currentBoostMax = boostMax;
-        float boostRecharegeIncreasedRate = 1+bonusBoost;
-        manualBoostAmount = Mathf.Min( manualBoostAmount + Time.fixedDeltaTime*boostRechargeSpeed*boostRecharegeIncreasedRate, currentBoostMax );
+        float boostRechargeIncreasedRate = 1+bonusBoost;
+        manualBoostAmount = Mathf.Min( manualBoostAmount + Time.fixedDeltaTime*boostRechargeSpeed*boostRechargeIncreasedRate, currentBoostMax );
 
         if ( body.constraints == RigidbodyConstraints.None ) {
             Vector3 localUp = Vector3.up;
