@@ -702,13 +702,10 @@ public class CarController3D : NetworkPlayer
     }
 
     private void LateUpdate() {
-        
-        bool isEditor = Application.isEditor;
-        
 
         // In the editor the wheel models snap straight to the colliders and the play-mode
         // smoothing below is skipped.
-        if( isEditor ) {
+        if( Application.isEditor ) {
             UpdatePose();
             return;
         }
