@@ -361,7 +361,7 @@ public class PlayerInfo : MonoBehaviour
         {
             ResourceAmount playerXP = GetResource(xpResource);
             float requiredXP = GameInfo.Instance.playerXPLevels.GetIntValue(PlayerLevel);
-            return Mathf.Clamp01((float)playerXP.Amount / requiredXP);
+            return Mathf.Clamp01(playerXP.Amount / requiredXP);
         }
 
         return 0;
