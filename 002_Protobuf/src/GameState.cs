@@ -45,7 +45,7 @@ public class GameState : MonoBehaviour
         SceneManager.sceneLoaded -= SceneLoaded;
     }
 
-    private void SceneLoaded(Scene scene, LoadSceneMode arg1)
+    private void SceneLoaded(Scene scene, LoadSceneMode mode)
     {
         Debug.Log("Scene loaded: " + scene.name);
         // The shared scene is skipped so it never becomes active or spawns a game mode.
