@@ -166,7 +166,7 @@ public class RacingGameMode : NetworkComponent
                 eventRaceFinished?.Invoke();
                 // Finish order is taken from how many finish times were already recorded. That
                 // count includes remote players received through Deserialize and AI cars, so the
-                // check must run before the local time is added at line 182.
+                // check must run before the local time is added below.
                 if (playerFinishTimes.Count == 0)
                 {
                     eventRaceWon?.Invoke();
@@ -549,8 +549,8 @@ public class RacingGameMode : NetworkComponent
             float offset = 0f;
             if (car.GetComponentInChildren<CarController3D>() != null && positionIndex % 2 == 1)
             {
-                // Odd slots of 3D cars go into the other lane, 6 units along z. Lane assignment at
-                // line 523 reads the sign of z.
+                // Odd slots of 3D cars go into the other lane, 6 units along z. Lane assignment in
+                // UpdateStartGridPositions reads the sign of z.
                 offset = 6f;
             }
             return new Vector3(-18.7f - 2.5f * scale + distanceFromBounds, spawnPoint.y, spawnPoint.z + offset);
